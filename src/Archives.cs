@@ -149,7 +149,7 @@ internal static class Archives
         if (SysPath.GetExtension(archive).Equals(".zip", StringComparison.OrdinalIgnoreCase))
         {
             var found = false;
-            ExtractZip(archive, dir, e => found |= e.FullName.Equals(inner, StringComparison.OrdinalIgnoreCase) && !found, file);
+            ExtractZip(archive, dir, e => !found && (found = e.FullName.Equals(inner, StringComparison.OrdinalIgnoreCase)), file);
             if (!found) throw new FileNotFoundException(inner);
             return file;
         }

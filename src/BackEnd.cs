@@ -88,6 +88,9 @@ internal sealed class BackEnd : IMobileBackEnd
                     return Do(_ops.Run(move));
                 }
 
+            case Methods.FilesSetWallpaper:
+                return Do(_ops.Run(new FilesOp { Op = "wallpaper", Paths = Read<FilesPaths>(param).Paths }));
+
             case Methods.FilesUndo:
                 return Do(_ops.Undo());
 

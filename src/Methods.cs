@@ -34,7 +34,7 @@ public sealed class Methods : Bridge.Kit.Ipc.Methods
     public const string FilesPdf = "files.pdf";
     public const string FilesPdfPage = "files.pdfPage";
     /// <summary>
-    /// Named here but not routed by BackEnd.Call, so a call with this name is refused as unknown.
+    /// Set as wallpaper: the only way to FileOps' wallpaper operation, which files.op refuses.
     /// </summary>
     public const string FilesSetWallpaper = "files.setWallpaper";
     public const string FilesSaveImage = "files.saveImage";
