@@ -247,7 +247,6 @@ static class PdfEdit
                         // Drawing happens in unrotated page space. FromView uses the saved rot to
                         // place the view coordinates, and the rotation is restored afterwards.
                         page.Rotate = 0;
-                        page.Orientation = PageOrientation.Portrait;
                         using (var g = XGraphics.FromPdfPage(page))
                         {
                             foreach (var m in grp)

@@ -57,5 +57,6 @@ public static class Paths
 {
     /// <summary>Where Bridge keeps the pictures it shows as wallpaper.</summary>
     public static string WallpaperFolder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bridge", "Wallpapers");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "Bridge", "Wallpapers");
 }

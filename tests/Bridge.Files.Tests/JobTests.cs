@@ -118,7 +118,7 @@ public class JobTests
         var export = await b.Call("files.pdfExport", new { path = form, groups = new[] { new[] { 1 }, new[] { 0, 1 } } });
         Assert.Equal("Saved 2 PDFs", S(export, "label"));
         Assert.Equal(2, PdfReader.Open(Path.Combine(d, "form (pages 1-2).pdf"), PdfDocumentOpenMode.Import).PageCount);
-        Assert.Equal(500, PdfReader.Open(Path.Combine(d, "form (page 2).pdf"), PdfDocumentOpenMode.Import).Pages[0].Width.Point);
+        Assert.Equal(792, PdfReader.Open(Path.Combine(d, "form (page 2).pdf"), PdfDocumentOpenMode.Import).Pages[0].Width.Point);
         var combined = await b.Call("files.pdfCombine", new { paths = new[] { blank, form } });
         Assert.Equal("Saved Untitled (combined).pdf", S(combined, "label"));
         Assert.Equal(3, PdfReader.Open(Made(combined), PdfDocumentOpenMode.Import).PageCount);
@@ -136,13 +136,13 @@ public class JobTests
             path = form, copy = true,
             pages = new object[] { new { src = 1, rot = 0 }, new { src = 0, rot = 90 }, new { src = -1, rot = 0, w = 300, h = 400 } },
             fields = new[] { new { name = "name", value = "Bob" } },
-            marks = new[] { new { kind = "pen", page = 1, pts = new[] { .1, .1, .5, .5 }, size = 2, color = "#ff0000" } },
+            marks = new[] { new { kind = "pen", page = 0, pts = new[] { .1, .1, .5, .5 }, size = 2, color = "#ff0000" } },
         });
         Assert.Equal("Saved a copy", S(saved, "label"));
         using var doc = PdfReader.Open(Made(saved), PdfDocumentOpenMode.Import);
-        Assert.Equal([500, 612, 300], doc.Pages.Cast<PdfPage>().Select(p => p.Width.Point));
+        Assert.Equal([792, 612, 300], doc.Pages.Cast<PdfPage>().Select(p => p.Width.Point));
         Assert.Equal([0, 90, 0], doc.Pages.Cast<PdfPage>().Select(p => p.Rotate));
-        Assert.Contains(ContentReader.ReadContent(doc.Pages[1]), o => o is COperator { OpCode.Name: "l" });
+        Assert.Contains(ContentReader.ReadContent(doc.Pages[0]), o => o is COperator { OpCode.Name: "l" });
         var fields = await b.Call("files.pdfFields", new { path = Made(saved) });
         Assert.Equal("Bob", S(fields.GetProperty("fields")[0], "value"));
     }
@@ -169,14 +169,14 @@ public class JobTests
         Assert.Equal("That is done in Files on your PC.", await Refused(() => b.Phone("files.op", new { op = "delete", paths = new[] { d } }, "files.read")));
     }
 
-    /// <summary>Two pages, 612 and 500 pt wide; a text field "name" holding "Ann" on the first.</summary>
+    /// <summary>Two pages, 612 x 792 pt and a landscape 792 x 500 pt; a text field "name" holding "Ann" on the first.</summary>
     static string FormPdf(string dir)
     {
         string[] objects = [
             "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [5 0 R] >> >>",
             "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [5 0 R] >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 500 792] >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 792 500] >>",
             "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name) /V (Ann) /Rect [61.2 712.8 306 752.4] /P 3 0 R >>"];
         var pdf = new StringBuilder("%PDF-1.4\n");
         var offsets = new List<int>();
