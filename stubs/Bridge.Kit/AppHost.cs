@@ -2,6 +2,7 @@
 // call a line on standard input, routes it to the back end and writes each answer and notification
 // as one JSON line on standard output. Logs go to standard error.
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using Bridge.Kit.Ipc;
 using Bridge.Kit.Packages;
@@ -19,7 +20,7 @@ public static class AppHost
         void Write(Action<Utf8JsonWriter> body)
         {
             using var buffer = new MemoryStream();
-            using (var w = new Utf8JsonWriter(buffer))
+            using (var w = new Utf8JsonWriter(buffer, new JsonWriterOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }))
             {
                 w.WriteStartObject();
                 body(w);
