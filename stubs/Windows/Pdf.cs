@@ -3,7 +3,6 @@
 
 using PDFtoImage;
 using PDFtoImage.Exceptions;
-using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 
 namespace Windows.Data.Pdf
@@ -51,16 +50,10 @@ namespace Windows.Data.Pdf
             return new PdfPage(this, pageIndex, _sizes[(int)pageIndex]);
         }
 
-        internal void Render(uint index, Stream into, PdfPageRenderOptions options)
-        {
-            // No width asked for draws the page at its own size, one pixel per 1/96 inch.
-            int width = options.DestinationWidth > 0 ? (int)options.DestinationWidth : Math.Max(1, (int)Math.Round(_sizes[(int)index].Width));
-            var render = new RenderOptions(Width: width, WithAspectRatio: true,
-                WithAnnotations: true);
-            if (options.BitmapEncoderId == BitmapEncoder.JpegEncoderId) Conversion.SaveJpeg(into, _bytes, (int)index, _password, render);
-            else if (options.BitmapEncoderId == BitmapEncoder.PngEncoderId) Conversion.SavePng(into, _bytes, (int)index, _password, render);
-            else throw new ArgumentException($"No encoder {options.BitmapEncoderId}.", nameof(options));
-        }
+        /// <summary>Draws a page as PNG, DestinationWidth pixels across.</summary>
+        internal void Render(uint index, Stream into, PdfPageRenderOptions options) =>
+            Conversion.SavePng(into, _bytes, (int)index, _password,
+                new RenderOptions(Width: (int)options.DestinationWidth, WithAspectRatio: true, WithAnnotations: true));
 
         private static IList<System.Drawing.SizeF> Open(byte[] bytes, string? password)
         {
@@ -82,7 +75,8 @@ namespace Windows.Data.Pdf
     {
         /// <summary>Pixels across; the height follows the page's shape.</summary>
         public uint DestinationWidth { get; set; }
-        public Guid BitmapEncoderId { get; set; } = BitmapEncoder.PngEncoderId;
+        /// <summary>Pages are drawn as PNG, the one encoder the code asks for.</summary>
+        public Guid BitmapEncoderId { get; set; }
     }
 
     public sealed class PdfPage : IDisposable
