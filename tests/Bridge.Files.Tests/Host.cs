@@ -47,6 +47,10 @@ static class Host
     public static async Task<JsonElement> Call(this BackEnd b, string method, object? param = null) =>
         JsonSerializer.SerializeToElement(await b.Call(method, Json(param)), Rpc.Json);
 
+    /// <summary>A files.op call.</summary>
+    public static Task<JsonElement> Op(this BackEnd b, string op, string[] paths, string? dest = null, string? name = null) =>
+        b.Call("files.op", new { op, paths, dest, name });
+
     /// <summary>A call from the phone with the given permissions.</summary>
     public static async Task<JsonElement> Phone(this BackEnd b, string method, object? param, params string[] permissions) =>
         JsonSerializer.SerializeToElement(await b.CallFromPhone(method, Json(param), permissions), Rpc.Json);

@@ -16,8 +16,6 @@ public class JobTests
 
     static string S(JsonElement e, string name) => e.GetProperty(name).GetString()!;
     static string Made(JsonElement e) => e.GetProperty("created")[0].GetString()!;
-    Task<JsonElement> Op(string op, string[] paths, string? dest = null, string? name = null) =>
-        b.Call("files.op", new { op, paths, dest, name });
 
     [Fact]
     public async Task TextEditorKeepsTheByteOrderMarkAndTurnsBinaryAway()
@@ -52,19 +50,19 @@ public class JobTests
         var dest = Directory.CreateDirectory(Path.Combine(d, "dest")).FullName;
         var f = Path.Combine(d, "a.txt");
         File.WriteAllText(f, "a");
-        Assert.Equal("1 item copied", S(await Op("copy", [f], dest), "label"));
-        var second = Made(await Op("copy", [f], dest));
+        Assert.Equal("1 item copied", S(await b.Op("copy", [f], dest), "label"));
+        var second = Made(await b.Op("copy", [f], dest));
         Assert.Equal(Path.Combine(dest, "a (2).txt"), second);
-        var moved = await Op("move", [second], d);
+        var moved = await b.Op("move", [second], d);
         Assert.Equal(("1 item moved", Path.Combine(d, "a (2).txt")), (S(moved, "label"), Made(moved)));
-        Assert.Equal(Path.Combine(d, "b.txt"), Made(await Op("rename", [Made(moved)], name: " b.txt ")));
-        var refused = await Op("rename", [f], name: "CON.txt");
+        Assert.Equal(Path.Combine(d, "b.txt"), Made(await b.Op("rename", [Made(moved)], name: " b.txt ")));
+        var refused = await b.Op("rename", [f], name: "CON.txt");
         Assert.Equal(Names.Problem("CON.txt"), S(refused, "error"));
         Assert.True(File.Exists(f));
-        Assert.True(Directory.Exists(Made(await Op("newFolder", [], d))));
-        Assert.Equal(Path.Combine(d, "New folder (2)"), Made(await Op("newFolder", [], d)));
-        Assert.Equal(0, new FileInfo(Made(await Op("newText", [], d))).Length);
-        var zip = await Op("compress", [f]);
+        Assert.True(Directory.Exists(Made(await b.Op("newFolder", [], d))));
+        Assert.Equal(Path.Combine(d, "New folder (2)"), Made(await b.Op("newFolder", [], d)));
+        Assert.Equal(0, new FileInfo(Made(await b.Op("newText", [], d))).Length);
+        var zip = await b.Op("compress", [f]);
         Assert.Equal("Compressed to a.zip", S(zip, "label"));
         Assert.Equal("a.txt", Assert.Single(System.IO.Compression.ZipFile.OpenRead(Made(zip)).Entries).FullName);
     }
@@ -76,8 +74,8 @@ public class JobTests
         var sub = Directory.CreateDirectory(Path.Combine(d, "sub")).FullName;
         var f = Path.Combine(d, "a.txt");
         File.WriteAllText(f, "a");
-        await Op("move", [f], sub);
-        await Op("rename", [Path.Combine(sub, "a.txt")], name: "b.txt");
+        await b.Op("move", [f], sub);
+        await b.Op("rename", [Path.Combine(sub, "a.txt")], name: "b.txt");
         Assert.Equal("Undone: Renamed to b.txt", S(await b.Call("files.undo"), "label"));
         Assert.True(File.Exists(Path.Combine(sub, "a.txt")));
         Assert.Equal("Undone: 1 item moved", S(await b.Call("files.undo"), "label"));
@@ -163,7 +161,7 @@ public class JobTests
         async Task<string> Refused(Func<Task> call) => (await Assert.ThrowsAsync<Plain>(call)).Message;
         var d = Host.NewDir();
         Assert.Equal("That isn't something Files does.", await Refused(() => b.Call("files.nope")));
-        Assert.Equal("That is done with Set as wallpaper.", await Refused(() => Op("wallpaper", [d], d)));
+        Assert.Equal("That is done with Set as wallpaper.", await Refused(() => b.Op("wallpaper", [d], d)));
         Assert.Equal("That file isn't there anymore.", await Refused(() => b.Call("search.open", new { id = Path.Combine(d, "gone.txt") })));
         Assert.Equal("This phone can't look at your files.", await Refused(() => b.Phone("files.list", new { path = d })));
         Assert.Equal("That is done in Files on your PC.", await Refused(() => b.Phone("files.op", new { op = "delete", paths = new[] { d } }, "files.read")));

@@ -45,9 +45,6 @@ public class ShellTests
         Assert.True((await b.Call("files.recycleDelete", new { paths = ids })).GetProperty("ok").GetBoolean());
     }
 
-    static async Task<JsonElement> Op(BackEnd b, string op, params string[] paths) =>
-        await b.Call("files.op", new { op, paths });
-
     [Fact]
     public async Task PlacesGiveHomeKnownFoldersDrivesAndTheBinCount()
     {
@@ -55,7 +52,7 @@ public class ShellTests
         Directory.CreateDirectory(Path.Combine(Host.Home, "Documents"));
         var before = (await b.Call("files.places")).GetProperty("recycleCount").GetDouble();
         var f = Make(Host.NewDir(), "gone.txt");
-        Assert.True((await Op(b, "delete", f)).GetProperty("ok").GetBoolean());
+        Assert.True((await b.Op("delete", [f])).GetProperty("ok").GetBoolean());
 
         var places = await b.Call("files.places");
         var ids = places.GetProperty("places").EnumerateArray().ToDictionary(p => p.GetProperty("id").GetString()!, p => p.GetProperty("path").GetString()!);
@@ -116,7 +113,7 @@ public class ShellTests
         var dir = Host.NewDir();
         var f = Make(dir, "keep.txt", "kept");
         var folder = Path.GetDirectoryName(Make(dir, "box/inner.txt", "12345"))!;
-        var deleted = await Op(b, "delete", f, folder);
+        var deleted = await b.Op("delete", [f, folder]);
         Assert.Equal("2 items moved to Recycle Bin", deleted.GetProperty("label").GetString());
         Assert.False(File.Exists(f) || Directory.Exists(folder));
         var binned = await Binned(b, dir);
@@ -134,8 +131,8 @@ public class ShellTests
         var b = new BackEnd();
         var dir = Host.NewDir();
         var (x, y, z) = (Make(dir, "x.md", "xx"), Make(dir, "y.md"), Make(dir, "z.md"));
-        await Op(b, "delete", x, y);
-        await Op(b, "delete", z);
+        await b.Op("delete", [x, y]);
+        await b.Op("delete", [z]);
         var binned = await Binned(b, dir);
         var item = binned.Single(i => i.GetProperty("original").GetString() == x);
         Assert.Equal(("x.md", "MD File", 2.0), (item.GetProperty("name").GetString(), item.GetProperty("type").GetString(), item.GetProperty("size").GetDouble()));
@@ -178,7 +175,7 @@ public class ShellTests
         var b = new BackEnd();
         var dir = Host.NewDir();
         var seven = SevenZip(dir);
-        var done = await Op(b, "extract", seven);
+        var done = await b.Op("extract", [seven]);
         var to = done.GetProperty("created")[0].GetString()!;
         Assert.Equal(Path.Combine(dir, "x"), to);
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(to, "a.txt")));
