@@ -223,7 +223,7 @@ internal sealed class FileOps
         // WScript.Shell is a standard, boring way to write a .lnk, present on all Windows.
         // We don't need a library.
         dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
-        dynamic sc;
+        dynamic? sc = null;
         try
         {
             sc = shell.CreateShortcut(lnk);
@@ -232,9 +232,12 @@ internal sealed class FileOps
             // relative paths for their own data.
             sc.WorkingDirectory = dir;
             sc.Save();
-            Marshal.FinalReleaseComObject(sc);
         }
-        finally { Marshal.FinalReleaseComObject(shell); }
+        finally
+        {
+            if (sc != null) Marshal.FinalReleaseComObject(sc);
+            Marshal.FinalReleaseComObject(shell);
+        }
         _journal.Push(new Done("Shortcut created", () => Task.Run(() => RecycleBin.Delete(new List<string> { lnk }))));
         return new FilesOpResult { Ok = true, Label = "Shortcut created", Created = new() { lnk } };
     }

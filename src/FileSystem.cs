@@ -291,15 +291,15 @@ internal sealed class FileSystem
                     lock (_dirty) _dirty.Add(path);
                     // Disposing and recreating restarts the 300 ms wait; a steady stream of events
                     // keeps pushing the report back until it goes quiet.
-                    _settle?.Dispose();
-                    _settle = new System.Threading.Timer(_ =>
+                    // The swap is atomic, so a timer replaced from another thread is still disposed.
+                    Interlocked.Exchange(ref _settle, new System.Threading.Timer(_ =>
                     {
                         string[] folders;
                         // Snapshot and clear under the lock so changes arriving while callbacks
                         // run land in the next round instead of being lost or repeated.
                         lock (_dirty) { folders = _dirty.ToArray(); _dirty.Clear(); }
                         foreach (var f in folders) changed(f);
-                    }, null, 300, Timeout.Infinite);
+                    }, null, 300, Timeout.Infinite))?.Dispose();
                 }
                 // Renamed is wrapped because Bump ignores its arguments; every event kind only
                 // marks the folder dirty.

@@ -298,6 +298,11 @@ static class PdfEdit
                         using (var img = XImage.FromStream(new MemoryStream(pic.png)))
                             g.DrawImage(img, 0, 0, pic.wPt, pic.hPt);
                         doc.Pages.Remove(src);
+                        // The source's widgets leave the form with it: a field kept there would
+                        // keep its value, and through its /P the page under the boxes, in the file.
+                        if (HasForm(doc))
+                            Unlink(doc.AcroForm.Elements.GetArray("/Fields"), src.Elements.GetArray("/Annots")?.Elements
+                                .OfType<PdfReference>().Select(r => r.ObjectNumber).ToHashSet() ?? []);
                     }
                     doc.Save(stage2);
                 });
@@ -373,6 +378,20 @@ static class PdfEdit
         }
         catch (Exception e) { Log.Warn($"pdf save: {e}"); return new() { Ok = false, Error = Errors.Plain(e, "pdf") }; }
         finally { try { Directory.Delete(temp, true); } catch { } }
+    }
+
+    /// <summary>Takes the widgets numbered in gone out of a field list, and each field whose
+    /// kids were all among them</summary>
+    static void Unlink(PdfArray? fields, HashSet<int> gone)
+    {
+        for (int i = (fields?.Elements.Count ?? 0) - 1; i >= 0; i--)
+        {
+            var r = fields!.Elements[i] as PdfReference;
+            var kids = (r?.Value as PdfDictionary)?.Elements.GetArray("/Kids");
+            int had = kids?.Elements.Count ?? 0;
+            Unlink(kids, gone);
+            if (r != null && (gone.Contains(r.ObjectNumber) || had > 0 && kids!.Elements.Count == 0)) fields.Elements.RemoveAt(i);
+        }
     }
 
     /// <summary>

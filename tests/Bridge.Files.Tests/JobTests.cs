@@ -143,6 +143,13 @@ public class JobTests
         Assert.Contains(ContentReader.ReadContent(doc.Pages[0]), o => o is COperator { OpCode.Name: "l" });
         var fields = await b.Call("files.pdfFields", new { path = Made(saved) });
         Assert.Equal("Bob", S(fields.GetProperty("fields")[0], "value"));
+        var redacted = await b.Call("files.pdfSave", new
+        {
+            path = form, copy = true, pages = new[] { new { src = 0, rot = 0 } },
+            fields = new[] { new { name = "name", value = "Bob" } },
+            marks = new[] { new { kind = "redact", page = 0, pts = new[] { .1, .05, .5, .1 } } },
+        });
+        Assert.DoesNotContain("Bob", File.ReadAllText(Made(redacted), Encoding.Latin1));
     }
 
     [Fact]
