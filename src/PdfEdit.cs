@@ -14,7 +14,7 @@ using Bridge.Kit.Storage;
 
 namespace Bridge.Files;
 
-// ── Documents (spec 50) ────────────────────────────────────────────────────────
+// ── Documents ──────────────────────────────────────────────────────────────────
 //
 // PDF editing via PDFSharp. Three stages, in order: (1) PDFSharp pages — remove,
 // reorder/insert (blank page of captured size), draw vector marks, commit form
@@ -233,7 +233,7 @@ static class PdfEdit
                         // Appearance streams are stale; ask viewers to regenerate them.
                         doc.AcroForm.Elements["/NeedAppearances"] = new PdfBoolean(true);
                     }
-                    // Vector marks (sign/cover/shapes/text) → real page content (spec 50).
+                    // Vector marks (sign/cover/shapes/text) → real page content.
                     foreach (var grp in a.Marks.GroupBy(m => (int)m.Page))
                     {
                         if (grp.Key < 0 || grp.Key >= doc.Pages.Count) continue;
