@@ -88,7 +88,7 @@ internal static class Archives
 
     /// Refuses an archive by entry count, by what it would unpack to, by that against what the
     /// drive has left, and by how far it expands against its own size.
-    internal static string TooBig(int entries, long expanded, long archiveSize, long free) =>
+    internal static string? TooBig(int entries, long expanded, long archiveSize, long free) =>
         entries > MaxEntries ? $"it holds more than {MaxEntries:N0} items"
         : expanded > MaxBytes ? "it would unpack to more than 8 GB"
         : expanded > free - (1L << 30) ? "there isn't room for it on that drive"

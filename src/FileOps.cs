@@ -1,6 +1,4 @@
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Microsoft.CSharp.RuntimeBinder;
 using Bridge.Files.Contracts;
 using Bridge.Kit.Ipc;
 using Bridge.Kit.Storage;

@@ -24,7 +24,7 @@ internal sealed class FileSystem
     /// because this set dedupes by path.
     /// </summary>
     private readonly HashSet<string> _dirty = new(StringComparer.OrdinalIgnoreCase);
-    private System.Threading.Timer _settle;
+    private System.Threading.Timer? _settle;
     private const int MaxResults = 300;
 
     private static readonly (string Id, string Name, Guid Folder)[] Known =

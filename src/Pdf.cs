@@ -9,7 +9,6 @@ using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 using Bridge.Files.Contracts;
 using Bridge.Kit.Storage;
-using WinStorage = Windows.Storage;
 
 namespace Bridge.Files;
 
