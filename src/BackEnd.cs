@@ -56,16 +56,10 @@ internal sealed class BackEnd : IMobileBackEnd
                 return Do(_files.Search(Read<FilesSearchAsk>(param)));
 
             case Methods.FilesOpen:
-                {
-                    var open = _files.Open(Read<FilePath>(param));
-                    return Task.FromResult<object?>(open);
-                }
+                return Task.FromResult<object?>(_files.Open(Read<FilePath>(param)));
 
             case Methods.FilesReveal:
-                {
-                    var revealed = _files.Reveal(Read<FilePath>(param));
-                    return Task.FromResult<object?>(revealed);
-                }
+                return Task.FromResult<object?>(_files.Reveal(Read<FilePath>(param)));
 
             case Methods.FilesOpenWith:
                 // Runs synchronously and answers Ok once the call returns.
@@ -80,12 +74,12 @@ internal sealed class BackEnd : IMobileBackEnd
 
             case Methods.FilesOp:
                 {
-                    var move = Read<FilesOp>(param)!;
+                    var op = Read<FilesOp>(param);
                     // Wallpaper is refused here so it only runs through its own method, even
                     // though FileOps could be handed it.
-                    if (move.Op == "wallpaper")
+                    if (op.Op == "wallpaper")
                         throw new Plain("That is done with Set as wallpaper.");
-                    return Do(_ops.Run(move));
+                    return Do(_ops.Run(op));
                 }
 
             case Methods.FilesSetWallpaper:
