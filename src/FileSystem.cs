@@ -301,9 +301,8 @@ internal sealed class FileSystem
                         foreach (var f in folders) changed(f);
                     }, null, 300, Timeout.Infinite))?.Dispose();
                 }
-                // Renamed is wrapped because Bump ignores its arguments; every event kind only
-                // marks the folder dirty.
-                w.Created += Bump; w.Deleted += Bump; w.Renamed += (_, __) => Bump(null!, null!); w.Changed += Bump;
+                // Every event kind only marks the folder dirty.
+                w.Created += Bump; w.Deleted += Bump; w.Renamed += Bump; w.Changed += Bump;
                 w.EnableRaisingEvents = true;
                 _watchers.Add(w);
             }
@@ -343,9 +342,8 @@ internal sealed class FileSystem
         return new FileItem
         {
             Name = e.Name, Path = e.FullName, Folder = isFolder,
-            Kind = isFolder ? "folder" : Pictures.Contains(ext) ? "picture" : Videos.Contains(ext) ? "video" :
-                   Audio.Contains(ext) ? "audio" : ext.Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? "pdf" : "other",
-            Type = TypeName(isFolder ? "" : ext, isFolder),
+            Kind = isFolder ? "folder" : Kind(ext),
+            Type = TypeName(ext, isFolder),
             Size = isFolder ? null : ((FileInfo)e).Length,
             Modified = new DateTimeOffset(e.LastWriteTimeUtc).ToUnixTimeMilliseconds(),
             Hidden = e.Attributes.HasFlag(FileAttributes.Hidden) ? true : null,
@@ -362,8 +360,7 @@ internal sealed class FileSystem
         return _types.GetOrAdd(key, _ =>
         {
             var info = new SHFILEINFOW();
-            var flags = folder ? SHGFI_TYPENAME | SHGFI_USEFILEATTRIBUTES | SHGFI_TYPENAME
-                               : SHGFI_TYPENAME | SHGFI_USEFILEATTRIBUTES;
+            var flags = SHGFI_TYPENAME | SHGFI_USEFILEATTRIBUTES;
             // With SHGFI_USEFILEATTRIBUTES the shell answers from the name and attributes alone,
             // so "x" plus the extension need not exist on disk.
             var ok = SHGetFileInfoW(folder ? "folder" : "x" + ext, folder ? FILE_ATTRIBUTE_DIRECTORY : FILE_ATTRIBUTE_NORMAL,
@@ -396,7 +393,7 @@ internal sealed class FileSystem
                 var data = await Thumb(path, size);
                 // Tasks finish in any order and List is not thread-safe, so additions are locked
                 // and the result order does not follow a.Paths.
-                if (data != null) lock (result) result.Thumbs!.Add(new FileThumb { Path = path, Data = data });
+                if (data != null) lock (result) result.Thumbs.Add(new FileThumb { Path = path, Data = data });
             }
             finally { gate.Release(); }
         }));
