@@ -65,7 +65,7 @@ internal sealed class Pdf {
                 widths.Add(page.Size.Width * 72.0 / 96.0);   // page points
             }
             return new FilesPdf {
-                Pages = (int)doc.PageCount,
+                Pages = doc.PageCount,
                 Ratios = ratios,
                 Widths = widths,
                 Locked = doc.IsPasswordProtected ? true : null

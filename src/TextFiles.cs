@@ -36,8 +36,8 @@ internal static class TextFiles
                 return new FilesText { Error = "This file isn't text. Open it with another app." };
             // The byte-order mark, if there is one, decides the decoding; otherwise the text is
             // read as UTF-8 with no BOM.
-            using var frame = new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false), detectEncodingFromByteOrderMarks: true);
-            return new FilesText { Text = await frame.ReadToEndAsync() };
+            using var reader = new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false), detectEncodingFromByteOrderMarks: true);
+            return new FilesText { Text = await reader.ReadToEndAsync() };
         }
         catch (UnauthorizedAccessException) { return new FilesText { Error = "Bridge can't open this file (no access)." }; }
         catch (Exception e) { return new FilesText { Error = "This file couldn't be read. " + Errors.Plain(e, "text: read") }; }
